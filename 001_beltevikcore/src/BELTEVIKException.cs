@@ -78,7 +78,7 @@ namespace beltevik.core
         /// <param name="fatal">Fatal? </param>
         /// <param name="message">Mensaje</param>
         /// <param name="innerEx">Excepción interna</param>
-        public BELTEVIKException(int errorCode, int position, bool fatal, string message, Exception innerEx)
+        public BELTEVIKException(int errorCode, int position, bool fatal, string message, Exception innerEx = null)
             :base(message, innerEx)
         {
             // The error code, position and fatal flag are set only by this constructor; the others

@@ -349,6 +349,10 @@ namespace beltevik.core
 
             PropertyInfo propertyInfo = obj.GetType().GetProperty(propertyName);
             if (propertyInfo == null) throw new Exception("No existe la propiedad '" + propertyName + "'");
+            // Expression values are decimal or text; they take the property's type, as declared
+            // arguments do in invokeFunction.
+            if (postfix != '*' && val != null)
+                val = propertyInfo.PropertyType.IsEnum ? Enum.Parse(propertyInfo.PropertyType, val.ToString()) : Convert.ChangeType(val, propertyInfo.PropertyType);
             MethodInfo setter = propertyInfo.GetSetMethod();
             if (setter == null) throw new Exception("No se puede obtener el setter de la propiedad '" + propertyName + "'");
             object result = setter.Invoke(obj, new object[] { val });
@@ -562,10 +566,9 @@ namespace beltevik.core
                 throw new Exception("El primer argumento de _invoke '"+fncAlias+"' no es válido");
             }
 
-            // All parameters, including the handle and the alias in positions 0 and 1, are passed
-            // on to the mapped method. With a declared signature, the loop starts converting from
-            // position 0.
-            e.ReturnValue = invokeFunction(FunctionsMap[fncAlias], source, e.Parameters.ToArray());
+            // The handle and the alias in positions 0 and 1 are not the method's; its arguments are
+            // those after them.
+            e.ReturnValue = invokeFunction(FunctionsMap[fncAlias], source, e.Parameters.Skip(2).ToArray());
             e.Done = true;
         }
 
@@ -726,6 +729,7 @@ namespace beltevik.core
             SUBContext.ObjectsTable=ObjectsTable;
             SUBContext.GlobalVars=GlobalVars;
             SUBContext.Functions=Functions;
+            SUBContext.RecordDefinitions=RecordDefinitions;
             // This replaces the empty map that init2 created, so functions mapped inside a
             // sub-context are visible to the parent.
             SUBContext.FunctionsMap = FunctionsMap;

@@ -89,7 +89,7 @@ namespace beltevik.core
             Document doc = new Document();
             Interpreter p = new Interpreter();
             ContextBlock c = new ContextBlock();
-            string typeName = "<beltevik-result>";
+            string typeName = "beltevik-result";
 
             if (Root.Meta_Attributes.ContainsKey("dkli/default-root-type")) 
                 typeName = Root.Meta_Attributes["dkli/default-root-type"];
@@ -134,6 +134,7 @@ namespace beltevik.core
         public void CreateRoot(string typeName)
         {
             _Root = NewElementTyped(typeName);
+            _Root.Name = typeName;
         }
 
         /// <summary>
@@ -335,8 +336,9 @@ namespace beltevik.core
         /// <returns></returns>
         public string GetXml()
         {
-            // The line counter is reset so each call numbers elements from 1 again.
-            _xmlLine = 1;
+            // The line counter is reset so each call numbers elements again, after the lines of the
+            // XML first line.
+            _xmlLine = XML_FirstLine.Split('\n').Length;
             return XML_FirstLine + getChildXML(_Root, 0);
         }
 
@@ -449,13 +451,12 @@ namespace beltevik.core
 
                         foreach (IChild child in newelement.Childs) sb.Append(getChildXML(child, indent + 1));
 
+                        // Performed elements write no closing line, so none is counted.
                         if (!newelement.Perform)
                         {
                             sb.AppendLine(indentStr(indent) + "</" + newelement.Name + ">");
+                            _xmlLine++;
                         }
-                        // Counted even for performed elements, though no closing line is written,
-                        // so later XMLLine values can run ahead of the real lines.
-                        _xmlLine++;
                     }
                 }
             }

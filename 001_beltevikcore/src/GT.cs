@@ -101,9 +101,8 @@ namespace beltevik.core
                 }
             }
 
-            // When no directory matched, tmplPath is still empty, so the message shows an empty
-            // file name.
-            if (!File.Exists(tmplPath)) throw new Exception("No existe el archivo de plantilla '" + Path.GetFileName(tmplPath) + "' correspondiente al nodo raíz.");
+            // The message names the template that was asked for.
+            if (!File.Exists(tmplPath)) throw new Exception("No existe el archivo de plantilla '" + doc.Root.Meta_Attributes[GTUtils.dklgt_main_template] + "' correspondiente al nodo raíz.");
 
             proc.TemplatePath = Path.GetDirectoryName(tmplPath);
             if (!Directory.Exists(proc.TemplatePath)) throw new Exception("No existe la ubicación: " + proc.TemplatePath);
@@ -117,7 +116,7 @@ namespace beltevik.core
                 // A name with no slash or backslash is taken relative to the source file's
                 // directory; any path with a separator is used as given.
                 if (tempFile.IndexOf('/') < 0 && tempFile.IndexOf('\\') < 0)
-                    tempFile = Path.Combine(Path.GetDirectoryName(srcFile), tempFile);
+                    tempFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(srcFile)), tempFile);
 
                 if (!Directory.Exists(Path.GetDirectoryName(tempFile))) Directory.CreateDirectory(Path.GetDirectoryName(tempFile));
             }

@@ -120,9 +120,8 @@ namespace beltevik.core
             {
                 // Template and output-file keys steer generation itself and must not become marks.
                 if (attr.Key == dklgt_main_template || attr.Key == GTUtils.dklgt_output_file) continue;
-                // IndexOf accepts the prefix anywhere in the key, not only at the start, yet
-                // Substring still cuts the prefix length from the front.
-                if (attr.Key.IndexOf(GTUtils.dklgt_prefix) < 0) continue;
+                // Only keys that start with the prefix are marks.
+                if (!attr.Key.StartsWith(GTUtils.dklgt_prefix)) continue;
                 proc.GlobalMarks[attr.Key.Substring(GTUtils.dklgt_prefix.Length)] = attr.Value;
             }
             return node;

@@ -23,6 +23,9 @@ namespace beltevik.core
             // Where child output goes; switched to the copy's own child list when the element
             // itself is printed, so children nest under it.
             List<IChild> parent = literal;
+            // Function output from marks goes to the printable element that holds them; it is
+            // set back once this element is done.
+            Element printable = context.CurrentPrintableElement;
             
             try
             {
@@ -76,12 +79,11 @@ namespace beltevik.core
                                 if (!Sentence_IF(element, context)) return literal;
                                 break;
                             case "dkli-elseif":
-                                    // else-if is only valid right after an if; another else-if
-                                    // also fails this check because Sentence_IF stores the else-if
-                                    // element as LastElement.
+                                    // else-if is only valid right after an if or another else-if.
                                     if (context.ConditionalStack.Peek().LastElement == null)
                                         throw new Exception("Use 'else if' después de un bloque 'if' y antes de un bloque 'else'");
-                                    if (context.ConditionalStack.Peek().LastElement.Name.ToLower() != "dkli-if")
+                                    if (context.ConditionalStack.Peek().LastElement.Name.ToLower() != "dkli-if"
+                                        && context.ConditionalStack.Peek().LastElement.Name.ToLower() != "dkli-elseif")
                                         throw new Exception("Use 'else if' después de un bloque 'if' y antes de un bloque 'else'");
 
                                     // A true earlier branch skips this one without evaluating its
@@ -207,6 +209,7 @@ namespace beltevik.core
                     {
                         //Interpretar elemento
                         Element newEl = element.SoftCopy();
+                        context.CurrentPrintableElement = newEl;
 
                         //Reemplazar Marcas en atributos.
                         Dictionary<String, String> tmpDictionary = new Dictionary<string, string>();
@@ -222,8 +225,6 @@ namespace beltevik.core
                             newEl.Attributes[item.Key] = replaceMarks(context, item.Value);
                         }
 
-                        context.CurrentPrintableElement = newEl;
-
                         literal.Add(newEl);
                         parent = newEl.Childs;
                     }
@@ -231,6 +232,7 @@ namespace beltevik.core
 
                 //Interpreta los hijos y no es una funcion
                 procChilds(context, element.Childs, parent);
+                context.CurrentPrintableElement = printable;
 
                 //Elimina las entidades del stack
                 switch (element.Name.ToLower())

@@ -189,8 +189,7 @@ namespace beltevik.core
 
             if (codeLine == null) return null;
             if (codeLine.Count < 1) return null;
-            // Each pattern token needs at least one input token, so a shorter line cannot match;
-            // this also keeps indexing in range except after an expression.
+            // Each pattern token needs at least one input token, so a shorter line cannot match.
             if (codeLine.Count < this.Tokens.Count) return null;
 
 
@@ -201,6 +200,9 @@ namespace beltevik.core
             {
                 pttToken ptt = Tokens[i];
                 string value = "";
+                // An expression may take the rest of the line; a line that runs out before the
+                // pattern does not match.
+                if (currentLexer >= codeLine.Count) return null;
                 switch (ptt.Type)
                 {
                     case typeOfpttTokens.ReservedWord:

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using talnoza.Formulas;
+using induxsoft.Formulas;
 using System.IO;
 using System.Net;
 
@@ -144,11 +144,12 @@ namespace beltevik.core
         }
 
         /// <summary>
-        /// Every known code throws a fatal BELTEVIKException at the current token's position. 9999
-        /// carries a custom message.
+        /// Every known code throws a fatal BELTEVIKException at the current token's position, or at
+        /// the last token's when the cursor is past the end. 131 and 9999 carry a custom message.
         /// </summary>
         private void Error(int id, string msg = "")
         {
+            if (actualToken() == null) idx = Tokens.Count - 1;
             switch (id)
             {
                 case 100:
@@ -213,6 +214,7 @@ namespace beltevik.core
                     throw new BELTEVIKException(id, actualToken().Position, true, "Error de sintaxis [" + id + "] - Instrucción 'redef' sin completar");
                 case 130:
                     throw new BELTEVIKException(id, actualToken().Position, true, "Error de sintaxis [" + id + "] - se esperaba una cadena que indique el nombre de la plantilla a usar.");
+                case 131:
                 case 9999:
                     throw new BELTEVIKException(id, actualToken().Position, true, "Error de sintaxis [" + id + "] - " + msg);
             }
@@ -649,7 +651,7 @@ namespace beltevik.core
             int _idx = idx;
             int start = 0;
             List<TokenNode> tokens = quitarEOL(entreSimbolos(this.Tokens, idx, out _idx, new TokenNode("(", TypeOfTokens.Symbol), new TokenNode(")", TypeOfTokens.Symbol)));
-            if (tokens.Count < 1) return;
+            if (tokens.Count < 1) { idx = _idx; return; }
             // Inicializar lista atributos
             List<TokenNode> _sep = new List<TokenNode>();
             _sep.Add(new TokenNode(",", TypeOfTokens.Symbol));

@@ -95,10 +95,11 @@ namespace beltevik.core
 			string args = "";
 			bool esNodoSimple = false;
 
-			// An element is written bare only when its ID maps to its own name in defEle and no
-			// attributes are shared by every occurrence; otherwise it gets a #def alias.
+			// An element is written bare only when its ID maps to its own name in defEle, no
+			// attributes are shared by every occurrence and this occurrence has none; otherwise it
+			// gets a #def alias.
 			if (elements[n.Name].ID == defEle[elements[n.Name].ID] &&
-					!elements[n.Name].HasArgs )
+					!elements[n.Name].HasArgs && n.Attributes.Count == 0)
 			{
 				sb.AppendLine(indentStr(indent) + elements[n.Name].ID);
 				esNodoSimple = true;
@@ -178,7 +179,7 @@ namespace beltevik.core
 						sb.AppendLine(indentStr(indent) + "\"" + encodeC(((TextChild)c).Text) + "\"");
 					} else if (c is CDataChild)
 					{
-						sb.AppendLine(indentStr(indent) + "!\"" + encodeC(((CDataChild)c).Data) + "\"");
+						sb.AppendLine(indentStr(indent) + (((CDataChild)c).NoBlock ? "$" : "!") + "\"" + encodeC(((CDataChild)c).Data) + "\"");
 					}
 				}
 				sb.AppendLine(indentStr(indent) + "}");

@@ -1,6 +1,6 @@
 using System;
 
-using talnoza.formulas.strMarks;
+using induxsoft.Engines.strMarks;
 
 namespace beltevik.core
 {

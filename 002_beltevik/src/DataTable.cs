@@ -54,6 +54,14 @@ namespace beltevik
 			Document d = new Document();
 			d.Load(s);
 
+			// XML cannot hold the NUL marker of a null cell, so the cell is left out of its row;
+			// a missing attribute reads back as null.
+			Element rows = NodeFind.First(d.Root.Childs, "rows");
+			if (rows != null)
+				foreach (Element row in NodeFind.ByName(rows.Childs, "row"))
+					foreach (string key in row.Attributes.Where(a => a.Value == "\0").Select(a => a.Key).ToList())
+						row.Attributes.Remove(key);
+
 			return d.GetXml();
 		}
 
@@ -144,7 +152,7 @@ namespace beltevik
 			{
 				foreach (IChild n in columns.Childs)
 				{
-					if (n.Type == childTypes.element)
+					if (n.Type == childTypes.Node)
 					{
 						Element el = (Element)n;
 
@@ -176,7 +184,7 @@ namespace beltevik
 			{
 				foreach (IChild n in rows.Childs)
 				{
-					if (n.Type == childTypes.element)
+					if (n.Type == childTypes.Node)
 					{
 						Element el = (Element)n;
 
@@ -485,7 +493,7 @@ namespace beltevik
 				return null;
 
 			foreach (IChild e in col)
-				if (e.Type == childTypes.element)
+				if (e.Type == childTypes.Node)
 					if (((Element)e).Name == name)
 						return (Element)e;
 
@@ -504,7 +512,7 @@ namespace beltevik
 				return null;
 
 			foreach (IChild e in col)
-				if (e.Type == childTypes.element)
+				if (e.Type == childTypes.Node)
 					if (((Element)e).Name == name)
 						lst.Add((Element)e);
 
