@@ -73,7 +73,9 @@ namespace beltevik.Tests
             string xml = Run(Defs + @"r
 {
 ##
+    new(""inner"") { set(""v"", ""'deep'"") }
     new(""rec"") {
+        set(""link*"", ""inner"")
         set(""name"", ""'Ana'"")
         set(""age"", ""30"")
         member(""addr"") { set(""city"", ""'León'"") }
@@ -82,12 +84,12 @@ namespace beltevik.Tests
     }
     let(""k"", ""'name'"")
     setin(""rec"", ""k"", ""'Eva'"")
-    using(""rec"") { get(""$name"", ""s"") get(""#age"", ""n"") get(""&addr"", ""a"") get(""addr/city"", ""c"") get(""tags/first"", ""t"") }
+    using(""rec"") { get(""$name"", ""s"") get(""#age"", ""n"") get(""&addr"", ""a"") get(""addr/city"", ""c"") get(""tags/first"", ""t"") get(""link/v"", ""d"") }
     getin(""a"", ""zip"", ""z"")
 ##
-    out(s = ""#<s>"" n = ""#<n>"" c = ""#<c>"" z = ""#<z>"" t = ""#<t>"")
+    out(s = ""#<s>"" n = ""#<n>"" c = ""#<c>"" z = ""#<z>"" t = ""#<t>"" d = ""#<d>"")
 }");
-            Assert.Equal("<r ><out s = \"Eva\" n = \"30\" c = \"León\" z = \"37000\" t = \"x\" /></r>", xml);
+            Assert.Equal("<r ><out s = \"Eva\" n = \"30\" c = \"León\" z = \"37000\" t = \"x\" d = \"deep\" /></r>", xml);
         }
 
         [Fact]
@@ -97,7 +99,7 @@ namespace beltevik.Tests
             string xml = Run(Defs + @"r
 {
 ##
-    let(""sb"", ""_new('System.Text.StringBuilder')"")
+    ref(""sb"", ""_new('System.Text.StringBuilder')"")
     let(""m"", ""_map_function(-1, 'System.Text.StringBuilder', 'Append', 'append', 'System.String', '*')"")
     call(""_invoke(sb, 'append', 'hi') + _invoke(sb, 'append', '!')"")
     call(""_set(sb, 'Capacity', 64)"")
