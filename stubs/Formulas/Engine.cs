@@ -69,9 +69,6 @@ namespace induxsoft.Formulas
 
         public DataItem EVal()
         {
-            // Saved so that a handler may evaluate again on the same engine.
-            IList<TokenNode> outerTokens = tokens;
-            int outerPos = pos;
             try
             {
                 Lexer lexer = new Lexer(Expression);
@@ -88,11 +85,6 @@ namespace induxsoft.Formulas
             catch (Exception ex)
             {
                 return DataItem.Fail(ex.Message);
-            }
-            finally
-            {
-                tokens = outerTokens;
-                pos = outerPos;
             }
         }
 
