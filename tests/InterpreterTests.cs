@@ -162,6 +162,14 @@ namespace beltevik.Tests
         }
 
         [Fact]
+        public void PrintedElementsWithStatementNamesPopNothing()
+        {
+            Document doc = new Document();
+            doc.LoadXml("<r><dkli-using-record var=\"q\"/><b/></r>");
+            Assert.Equal("<r ><dkli-using-record var = \"q\" /><b /></r>", Flat(doc.Perform().GetXml()));
+        }
+
+        [Fact]
         public void SeveralResultNodesGetANamedRoot()
         {
             Assert.Equal("<beltevik-result ><item /><item /></beltevik-result>",

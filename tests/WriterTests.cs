@@ -15,6 +15,7 @@ namespace beltevik.Tests
             Document back = new Document();
             back.Load(code);
             Assert.Equal(Flat(doc.GetXml()), Flat(back.GetXml()));
+            Assert.Equal(Flat(doc.Perform().GetXml()), Flat(back.Perform().GetXml()));
         }
 
         [Fact]
@@ -32,6 +33,18 @@ namespace beltevik.Tests
             Document markup = new Document();
             markup.Load("#def item(name) \"shop:item\"\nshop(name = \"s\") { item(\"a\"; price = \"1\") item(\"b\") \"text\" $\"<raw/>\" }");
             AssertRoundTrip(markup);
+        }
+
+        [Fact]
+        public void StatementsKeepTheirMarks()
+        {
+            Document doc = new Document();
+            doc.Load("#def let(var, expression) \"dkli-let\"\n#def if(test) \"dkli-if\"\n#def else \"dkli-else\"\n"
+                + "r { ## let(\"n\", \"2\") ## p(v = \"#<n>\")\n"
+                + "## if(\"n > 1\") { ## big(v = \"#<n * 2>\") ## let(\"n\", \"0\") }\n"
+                + "else() { ## small {} ## } ## q(v = \"#<n>\") }");
+            Assert.Equal("<r ><p v = \"2\" /><big v = \"4\" /><q v = \"0\" /></r>", Flat(doc.Perform().GetXml()));
+            AssertRoundTrip(doc);
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace beltevik.core
 			defEle.Clear(); 
 			defsA.Clear(); 
 			defsE.Clear();
+			perform = false;
 
 			// Attributes get IDs before elements, because element IDs are checked against
 			// attribute IDs.
@@ -94,6 +95,14 @@ namespace beltevik.core
 			StringBuilder sb = new StringBuilder();
 			string args = "";
 			bool esNodoSimple = false;
+
+			// The parser carries the ## state through blocks in document order, starting off, so a
+			// ## line goes wherever this element's state differs from the element written before.
+			if (n.Perform != perform)
+			{
+				sb.AppendLine(indentStr(indent) + "##");
+				perform = n.Perform;
+			}
 
 			// An element is written bare only when its ID maps to its own name in defEle, no
 			// attributes are shared by every occurrence and this occurrence has none; otherwise it
@@ -191,6 +200,7 @@ namespace beltevik.core
 			return sb.ToString();
 		}
 
+		private bool perform = false;
 		private Dictionary<string, string> defsA = new Dictionary<string, string>();
 		private Dictionary<string, string> defsE = new Dictionary<string, string>();
 		private Dictionary<string, string> defAtt = new Dictionary<string, string>();
