@@ -234,8 +234,9 @@ namespace beltevik.core
                 procChilds(context, element.Childs, parent);
                 context.CurrentPrintableElement = printable;
 
-                //Elimina las entidades del stack; only statements pushed a layer, so a printed
-                //element with a statement's name pops nothing.
+                //Elimina las entidades del stack
+                // Only statements pushed a layer; a printed element with a statement's name pops
+                // nothing.
                 switch (element.Perform ? element.Name.ToLower() : "")
                 {
                     case "dkli-using-record": 
