@@ -1,4 +1,6 @@
+using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using beltevik.core;
 using Xunit;
 using static beltevik.Tests.TestUtil;
@@ -95,7 +97,7 @@ namespace beltevik.Tests
         [Fact]
         public void ExpressionsReachDotNet()
         {
-            string lib = typeof(Regex).Assembly.Location;
+            string lib = Path.GetRelativePath(Directory.GetCurrentDirectory(), typeof(Regex).Assembly.Location);
             string xml = Run(Defs + @"r
 {
 ##
@@ -109,11 +111,15 @@ namespace beltevik.Tests
     let(""lib"", ""_import_library('" + lib + @"')"")
     let(""m"", ""_map_function(lib, 'System.Text.RegularExpressions.Regex', 'IsMatch', 'ismatch', 'System.String, System.String', 'int')"")
     let(""ok"", ""ismatch('abc', '^a')"")
+    ref(""sb2"", ""_new('System.Text.StringBuilder')"")
+    let(""m"", ""_map_function(-1, 'System.Text.StringBuilder', 'Append', 'appendsb', '*System.Text.StringBuilder', '*')"")
+    call(""_invoke(sb2, 'appendsb', sb)"")
+    let(""len2"", ""_get(sb2, 'Length')"")
     let(""f"", ""_free(sb)"")
 ##
-    out(s = ""#<len>"" c = ""#<cap>"" t = ""#<txt>"" ok = ""#<ok>"")
+    out(s = ""#<len>"" c = ""#<cap>"" t = ""#<txt>"" ok = ""#<ok>"" h = ""#<len2>"")
 }");
-            Assert.Equal("<r ><out s = \"3\" c = \"64\" t = \"3\" ok = \"1\" /></r>", xml);
+            Assert.Equal("<r ><out s = \"3\" c = \"64\" t = \"3\" ok = \"1\" h = \"3\" /></r>", xml);
         }
 
         [Fact]
@@ -129,6 +135,22 @@ namespace beltevik.Tests
     else() { ## fifth() ## }
 ##
 }"));
+        }
+
+        [Fact]
+        public void LoopsStopOnReturnAndErrors()
+        {
+            Task<string> run = Task.Run(() => Run(Defs + @"r
+{
+##
+    function(""first"", ""a"") { while(""1"") { return(""a"") } }
+    let(""n"", ""0"")
+    while(""n < 1"") { let(""x"", ""nothing"") let(""n"", ""1"") }
+    handler() { ## handled(v = ""#<first(7)>"") ## }
+##
+}"));
+            Assert.True(run.Wait(10000));
+            Assert.Equal("<r ><handled v = \"7\" /></r>", run.Result);
         }
 
         [Fact]

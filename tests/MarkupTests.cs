@@ -121,6 +121,13 @@ root(version = ""1.0"")
                 Xml("#def stmt \"stmt\"\n#pattern stmt \"'&e' ;\"\nr\n{\n x + 1 ;\n other()\n}"));
         }
 
+        [Fact]
+        public void PatternExpressionsMayHoldParentheses()
+        {
+            Assert.Equal("<r ><show e = \"f(x)+1\" /></r>",
+                Xml("#def show \"show\"\n#pattern show \"show ( '&e' )\"\nr\n{\n show ( f(x) + 1 )\n}"));
+        }
+
         [Theory]
         [InlineData("r { ) }", 100, 4)]
         [InlineData("#foo", 101, 1)]

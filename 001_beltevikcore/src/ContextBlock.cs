@@ -76,7 +76,7 @@ namespace beltevik.core
             Assembly assembly = null;
             if (File.Exists(fileorfullname))
             {
-                assembly = Assembly.LoadFile(fileorfullname);
+                assembly = Assembly.LoadFile(Path.GetFullPath(fileorfullname));
             }
             else
             {
@@ -178,16 +178,16 @@ namespace beltevik.core
         }
 
         /// <summary>
-        /// The names are comma-separated type names. '&amp;' is removed before lookup, and the
-        /// first "void" stops the list. Each name is tried first with Type.GetType, then in the
-        /// given assembly, then in every loaded assembly. It returns null when nothing is listed or
-        /// the list starts with "void".
+        /// The names are comma-separated type names. '&amp;' and the '*' object-handle marker are
+        /// removed before lookup, and the first "void" stops the list. Each name is tried first
+        /// with Type.GetType, then in the given assembly, then in every loaded assembly. It returns
+        /// null when nothing is listed or the list starts with "void".
         /// </summary>
         private Type[] TypesList(Assembly assembly,String paramTypes)
         {
             if (String.IsNullOrWhiteSpace(paramTypes)) return null;
             List<Type> typesList = new List<Type>();
-            foreach (String type in paramTypes.Split(','))
+            foreach (String type in paramTypes.Replace("*", "").Split(','))
             {
                 if (type.ToLower().Trim() == "void")
                 {

@@ -124,10 +124,11 @@ namespace beltevik.core
             SourceObject source = GTUtils.sourceObjectFromBELTEVIKElement(proc, doc.Root);
             proc.Build(source, tmplPath, tempFile, Encoding.UTF8);
 
-            // Code stays empty if the processor wrote no file.
+            // Code stays empty if the processor wrote no file; a temporary file is removed once read.
             if (File.Exists(tempFile))
             {
                 code = File.ReadAllText(tempFile);
+                if (!doc.Root.Meta_Attributes.ContainsKey(GTUtils.dklgt_output_file)) File.Delete(tempFile);
             }
         }
 

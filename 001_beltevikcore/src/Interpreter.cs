@@ -117,8 +117,10 @@ namespace beltevik.core
                                 while (Sentence_WHILE(element, context))
                                 {
                                     context.CicleStack.Push(new CicleLayer());
+                                    // A return or an error leaves the rest of the body a no-op,
+                                    // so it also ends the loop.
                                     if (!procChilds(context, element.Childs, parent)
-                                        || context.CicleStack.Peek().Break)
+                                        || context.CicleStack.Peek().Break || context.Abort || context.ExceptionState)
                                     {
                                         // The layer is popped before leaving so the outer loop's
                                         // Break flag is untouched.
@@ -141,7 +143,7 @@ namespace beltevik.core
                                 {
                                     context.CicleStack.Push(new CicleLayer());
                                     if (!procChilds(context, element.Childs, parent)
-                                        || context.CicleStack.Peek().Break)
+                                        || context.CicleStack.Peek().Break || context.Abort || context.ExceptionState)
                                     {
                                         context.CicleStack.Pop();
                                         break;

@@ -154,16 +154,17 @@ namespace beltevik.core
                 if (l[i1].Token == "(") x++;
                 if (l[i1].Token == "[") y++;
 
-                if (l[i1].Token == ")") x--;
-                if (l[i1].Token == "]") y--;
-
                 // Depth is counted as a total, so "(]" counts as balanced; an empty terminator
-                // never matches and the rest of the line is taken.
+                // never matches and the rest of the line is taken. A closing symbol is tested
+                // before it lowers the depth, so only one outside any group ends the expression.
                 if (l[i1].Token == terminator && (x + y) <= 0)
                 {
                     i = i1 - 1;
                     return el;
                 }
+
+                if (l[i1].Token == ")") x--;
+                if (l[i1].Token == "]") y--;
 
                 // Anular literales
                 if (l[i1].Type == TypeOfTokens.String)

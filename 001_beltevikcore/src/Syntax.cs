@@ -246,7 +246,7 @@ namespace beltevik.core
             if (actualToken().Type != TypeOfTokens.Word) Error(118);
             string id = actualToken().Token;
             if (!defines.ContainsKey(id)) Error(119);
-            if (obtenerSiguiente() == null) Error(120);
+            if (obtenerSiguiente() == null || actualToken() == null) Error(120);
             if (actualToken().Type != TypeOfTokens.StringDoubleQuoted) Error(120);
             try
             {
