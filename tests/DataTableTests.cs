@@ -61,6 +61,11 @@ namespace beltevik.Tests
             fromXml.FromXML(flat.ToXML());
             AssertSame(flat, fromXml);
             Assert.True(fromXml.Rows[1].IsNull("name"));
+
+            DataTable tiny = new DataTable("tiny");
+            tiny.Columns.Add("v", typeof(double));
+            tiny.Rows.Add(1e-7);
+            Assert.Equal(0.0000001m, DataTable.CreateFromString(tiny.ToString()).Rows[0]["v"]);
         }
 
         [Fact]
@@ -69,6 +74,7 @@ namespace beltevik.Tests
             Assert.Equal(typeof(int), DataTable.TypeByName(" Int "));
             Assert.Equal(typeof(DateTime), DataTable.TypeByName("time"));
             Assert.Equal(typeof(string), DataTable.TypeByName("unknown"));
+            Assert.Equal("a\\nb \\t", Strings.Decode(Strings.Encode("a\\nb \\t")));
 
             DataTable t = new DataTable();
             t.FromXML("<table><property name=\"p\" type=\"Int\" value=\"\"/><columns><column name=\"n\" type=\"Int\"/>"

@@ -118,7 +118,8 @@ namespace beltevik
 			if (prop != null)
 			{
 				// Properties are read only when a dictionary is given. The static single-argument
-				// overload passes null and drops them.
+				// overload passes null and drops them. Those of an earlier load are replaced too.
+				prop.Clear();
 				foreach (Element pe in NodeFind.ByName(d.Root.Childs, "property"))
 				{
 					if (!pe.Attributes.ContainsKey("name"))
@@ -134,8 +135,7 @@ namespace beltevik
 					try
 					{
 						// A property with a blank value gets the type's default. A conversion
-						// failure below is swallowed, and that property keeps whatever value the
-						// dictionary already held.
+						// failure below is swallowed and leaves the property unset.
 						if (String.IsNullOrWhiteSpace(pe.Attributes["value"]))
 							prop[pe.Attributes["name"]] = defaultValue(tp);
 						else
@@ -223,21 +223,25 @@ namespace beltevik
 										try
 										{
 											// Values are parsed with the invariant culture because
-											// the writer formats them that way.
-											r[k.Key] = Convert.ChangeType(k.Value, t.Columns[k.Key].DataType, System.Globalization.CultureInfo.InvariantCulture);
+											// the writer formats them that way; Single and Double
+											// are written as Decimal and may have an exponent.
+											if (t.Columns[k.Key].DataType == typeof(decimal))
+												r[k.Key] = decimal.Parse(k.Value, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
+											else
+												r[k.Key] = Convert.ChangeType(k.Value, t.Columns[k.Key].DataType, System.Globalization.CultureInfo.InvariantCulture);
 										}
 										catch (Exception)
 										{
 											// If invariant parsing fails, only DateTime columns
 											// get a second try with en-US. For any other type the
-											// failure is swallowed and the cell keeps the row
-											// default.
+											// failure stops the load.
 											if (t.Columns[k.Key].DataType == typeof(DateTime))
 											{
 												// If this second parse also fails, the exception
 												// escapes and the whole load stops.
 												r[k.Key] = Convert.ChangeType(k.Value, t.Columns[k.Key].DataType, CultureInfo.CreateSpecificCulture("en-US"));
 											}
+											else throw;
 										}
 									}
 								}
@@ -273,7 +277,7 @@ namespace beltevik
 			// Type names are compared after trimming and lowercasing, so the capitalised names the
 			// writer emits (e.g. "Int", " DateTime ") match. Unknown or null names fall back to
 			// string.
-			switch (tp.Trim().ToLower())
+			switch (tp.Trim().ToLowerInvariant())
 			{
 				case "bool":
 					return typeof(bool);
@@ -338,7 +342,7 @@ namespace beltevik
 
 			cad.AppendLine("");
 
-			cad.AppendLine("table(\"" + table.TableName + "\")");
+			cad.AppendLine("table(\"" + Strings.Encode(table.TableName) + "\")");
 			cad.AppendLine("{");
 			
 			if (properties != null)
@@ -413,7 +417,12 @@ namespace beltevik
 					{
 						if (r[c.ColumnName] != System.DBNull.Value)
 						{
-							val = Convert.ToString(r[c.ColumnName], CultureInfo.InvariantCulture);
+							// Dates keep their fraction of a second, which the default invariant form
+							// drops.
+							if (r[c.ColumnName] is DateTime)
+								val = ((DateTime)r[c.ColumnName]).ToString("MM/dd/yyyy HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture);
+							else
+								val = Convert.ToString(r[c.ColumnName], CultureInfo.InvariantCulture);
 						}
 					}
 
@@ -609,11 +618,17 @@ namespace beltevik
 
 			result = s;
 
-			// Sequences are replaced in list order, one pass per entry, over the whole string.
-			foreach (Char e in Char.Equivalences())
+			// Sequences are replaced in one pass from the left, so the backslash of an escaped
+			// backslash is not read again as the start of another sequence.
+			result = System.Text.RegularExpressions.Regex.Replace(result, @"\\.", m =>
 			{
-				result = result.Replace(e.Sequense, e.Character.ToString());
-			}
+				foreach (Char e in Char.Equivalences())
+				{
+					if (e.Sequense == m.Value)
+						return e.Character.ToString();
+				}
+				return m.Value;
+			});
 
 			return result;
 		}
