@@ -355,7 +355,7 @@ namespace beltevik.core
                 val = propertyInfo.PropertyType.IsEnum ? Enum.Parse(propertyInfo.PropertyType, val.ToString()) : Convert.ChangeType(val, propertyInfo.PropertyType);
             MethodInfo setter = propertyInfo.GetSetMethod();
             if (setter == null) throw new Exception("No se puede obtener el setter de la propiedad '" + propertyName + "'");
-            object result = setter.Invoke(obj, new object[] { val });
+            setter.Invoke(obj, new object[] { val });
         }
 
         private Assembly AssemblyLoaded(int idx)
@@ -462,9 +462,7 @@ namespace beltevik.core
         {
             if (value == null)
             {
-                DataItem nulldItem = new DataItem();
-                nulldItem.Null();
-                return nulldItem;
+                return CreateNullDataItem();
             }
 
             switch (ReturnType)
@@ -812,8 +810,7 @@ namespace beltevik.core
 
             try
             {
-                Decimal numval = Convert.ToDecimal(value);
-                return CreateNumericDataItem(numval);
+                return CreateNumericDataItem(value);
             }
             catch (Exception)
             {

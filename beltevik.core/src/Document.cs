@@ -364,10 +364,9 @@ namespace beltevik.core
         private string XMLEscape(string s)
         {
             StringBuilder sb = new StringBuilder();
-            string text = s;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = text[i];
+                char c = s[i];
                 switch (c)
                 {
                     case '<':

@@ -650,9 +650,7 @@ namespace beltevik.core
             if (container.IsNull) throw new Exception("La expresión resulta en un valor nulo");
 
             // Any non-zero number is true; strings are judged only by their numeric value.
-            bool result = container.NumericValue != 0;
-            
-            return result;
+            return container.NumericValue != 0;
         }
 
         //SENTENCE EXCEPTION-HANDLER

@@ -93,15 +93,10 @@ namespace beltevik.core
                 }
             }
             // Ahora intentamos establecer una ruta para los headers estándar
-            string file = Path.Combine(new string[1] { Path.GetFileName(f) });
+            string file = Path.GetFileName(f);
             // Ensure a headers directory exists
-            var headers_path = Path.Combine(new String[5] {
-                                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                    "Talnoza",
-                                    "machine",
-                                    "beltevik",
-                                    "headers"
-                                });
+            var headers_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                    "Talnoza", "machine", "beltevik", "headers");
             if (!Directory.Exists(headers_path)) Directory.CreateDirectory(headers_path);
             file = Path.Combine(headers_path, file);
             if (File.Exists(file)) result = file;

@@ -49,10 +49,8 @@ namespace beltevik
 		{
 			// XML is produced by first rendering the text markup, then loading it into a Document.
 			// Anything the text writer rejects also fails here.
-			string s = this.ToString();
-
 			Document d = new Document();
-			d.Load(s);
+			d.Load(this.ToString());
 
 			// XML cannot hold the NUL marker of a null cell, so the cell is left out of its row;
 			// a missing attribute reads back as null.
@@ -611,16 +609,12 @@ namespace beltevik
 
 		public static string Decode(string s)
 		{
-			string result = "";
-
 			if (s == null)
 				return null;
 
-			result = s;
-
 			// Sequences are replaced in one pass from the left, so the backslash of an escaped
 			// backslash is not read again as the start of another sequence.
-			result = System.Text.RegularExpressions.Regex.Replace(result, @"\\.", m =>
+			return System.Text.RegularExpressions.Regex.Replace(s, @"\\.", m =>
 			{
 				foreach (Char e in Char.Equivalences())
 				{
@@ -629,8 +623,6 @@ namespace beltevik
 				}
 				return m.Value;
 			});
-
-			return result;
 		}
 
 		public static string StringExpr(object v)
