@@ -708,7 +708,7 @@ namespace beltevik.core
             // With noinit set, only the per-block stacks and an empty function map are created.
             // Object table, globals, functions and exceptions stay null until the caller assigns
             // them, as CreateSubContext does.
-            if (!noinit) init(); else init2();
+            if (!noinit) init(); else initBlock();
         }
         /// <summary>
         /// Constructor para un bloque de contexto
@@ -728,7 +728,7 @@ namespace beltevik.core
             SUBContext.GlobalVars=GlobalVars;
             SUBContext.Functions=Functions;
             SUBContext.RecordDefinitions=RecordDefinitions;
-            // This replaces the empty map that init2 created, so functions mapped inside a
+            // This replaces the empty map that initBlock created, so functions mapped inside a
             // sub-context are visible to the parent.
             SUBContext.FunctionsMap = FunctionsMap;
             SUBContext.Exceptions = Exceptions;
@@ -738,7 +738,7 @@ namespace beltevik.core
             return SUBContext;
         }
 
-        private void init2()
+        private void initBlock()
         {
            
             ConditionalStack = new Stack<ConditionalLayer>();
@@ -759,7 +759,7 @@ namespace beltevik.core
 
             ObjectsTable = new List<object>();
             MainContext = true;
-            init2();            
+            initBlock();            
         }
 
         /// <summary>

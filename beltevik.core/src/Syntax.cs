@@ -1083,12 +1083,12 @@ namespace beltevik.core
 
         private string gt(string include_file, string template)
         {
-            GT _gt_ = new GT();
+            GT generator = new GT();
             string t = template;
             // @ is the BUILD marker, and it means no template.
             if (t == "@") t = "";
-            _gt_.Do(include_file, t);
-            return _gt_.Code;
+            generator.Do(include_file, t);
+            return generator.Code;
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace beltevik.core
 				ele.ID=fillIDs(ele.name,defEle,defAtt);
 
 
-			string pp = codeElement(0, d.Root);
+			string body = codeElement(0, d.Root);
 			StringBuilder sb = new StringBuilder();
 			foreach(KeyValuePair<string,string> kv in defAtt)
 			{
@@ -45,7 +45,7 @@ namespace beltevik.core
 				sb.AppendLine("#def "+kv.Key+" "+kv.Value);
 			sb.AppendLine("");
 			sb.AppendLine("");
-			sb.Append(pp);
+			sb.Append(body);
 			return sb.ToString();
 		}
 
