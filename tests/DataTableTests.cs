@@ -5,7 +5,7 @@ using Xunit;
 namespace beltevik.Tests
 {
     /// <summary>
-    /// Job 9: tables as markup; job 10: typed values.
+    /// Tables as markup, and typed values.
     /// </summary>
     public class DataTableTests
     {

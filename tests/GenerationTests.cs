@@ -7,7 +7,7 @@ using static beltevik.Tests.TestUtil;
 namespace beltevik.Tests
 {
     /// <summary>
-    /// Job 8: text from templates; job 11: editor support.
+    /// Text from templates, and editor support.
     /// </summary>
     public class GenerationTests : IDisposable
     {

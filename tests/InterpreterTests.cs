@@ -8,7 +8,7 @@ using static beltevik.Tests.TestUtil;
 namespace beltevik.Tests
 {
     /// <summary>
-    /// Jobs 5-7: running the dkli statements, records and the .NET bridge.
+    /// Running the dkli statements, records and the .NET bridge.
     /// </summary>
     public class InterpreterTests
     {

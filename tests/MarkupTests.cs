@@ -8,7 +8,7 @@ using static beltevik.Tests.TestUtil;
 namespace beltevik.Tests
 {
     /// <summary>
-    /// Jobs 1-3: markup and XML into a tree, includes, and the parser's errors.
+    /// Markup and XML into a tree, includes, and the parser's errors.
     /// </summary>
     public class MarkupTests : IDisposable
     {

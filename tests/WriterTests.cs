@@ -5,7 +5,7 @@ using static beltevik.Tests.TestUtil;
 namespace beltevik.Tests
 {
     /// <summary>
-    /// Job 4: a document written back as markup loads as the same XML.
+    /// A document written back as markup loads as the same XML.
     /// </summary>
     public class WriterTests
     {

@@ -508,8 +508,8 @@ namespace beltevik
 		}
 
 		/// <summary>
-		/// A null collection returns null, not an empty list. The caller at line 110 passes the
-		/// root's children directly.
+		/// A null collection returns null, not an empty list. TableFromString passes the root's
+		/// children directly.
 		/// </summary>
 		public static List<Element> ByName(IEnumerable<IChild> col, string name)
 		{
